@@ -435,9 +435,9 @@ public sealed class ProcessDriver(
             }
 
             // 先关等离子再关气。
-            var powerOff = AtomicSteps.DisablePower(chamber);
+            var powerOff = AtomicSteps.DisablePower(chamber, ct);
             if (!powerOff.Success) return powerOff;
-            var flowOff = AtomicSteps.CloseGas(chamber);
+            var flowOff = AtomicSteps.CloseGas(chamber, ct);
             if (!flowOff.Success) return flowOff;
         }
 

@@ -2,7 +2,6 @@ namespace Plugin.Process.VacPlasma.ViewModels;
 
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using Plugin.Process.VacPlasma.Responsibilities;
 using SDM.UI.Foundation.Mvvm;
 using EqCapabilities = SDM.Equipment.Capabilities;
 

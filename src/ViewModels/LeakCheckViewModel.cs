@@ -192,7 +192,7 @@ internal sealed class LeakCheckViewModel : ObservableObject, INavigationAware, I
         {
             EqpCommandStatus.Succeeded => "完成 · 通过",
             EqpCommandStatus.Cancelled => "已中止",
-            EqpCommandStatus.TimedOut => "等待超时",
+            EqpCommandStatus.Timeout => "等待超时",
             _ => "完成 · 未通过",
         };
         // Pressure and state are read again because the check changes the chamber.
