@@ -1,6 +1,5 @@
 // Stand-in for the host's SDK: plug-in registration, extension points, recipe profile, navigation,
 // machine configuration and variables.
-using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using SDM.Process.Models;
 
@@ -78,26 +77,12 @@ namespace SDM.Plugin.SDK.Exps
         ProductExpsDef Def { get; }
     }
 
-    public interface IProcessDebugManualPanel
-    {
-        string Key { get; }
-        FrameworkElement CreateView();
-    }
+    // The process debug panels: the WPF host asks them for views; nothing here calls them.
+    public interface IProcessDebugManualPanel;
 
-    public interface IProcessDebugMimicPanel
-    {
-        string Key { get; }
-        FrameworkElement CreateView();
-        void NotifyHostMode(bool isManualMode);
-    }
+    public interface IProcessDebugMimicPanel;
 
-    public interface IProcessDebugParameterPanel
-    {
-        string Key { get; }
-        FrameworkElement CreateView();
-        void Refresh();
-        void NotifyServiceControl(bool enabled);
-    }
+    public interface IProcessDebugParameterPanel;
 }
 
 namespace SDM.Plugin.SDK.Recipe

@@ -79,12 +79,8 @@ namespace SDM.UI.Foundation.Abstractions
         FrameworkElement CreateEditor();
     }
 
-    public interface IRecipeEditorViewProvider
-    {
-        string ProfileId { get; }
-        FrameworkElement CreateEditor();
-        FrameworkElement? CreateVisionCfgView();
-    }
+    /// <summary>A recipe editor the WPF host asks for views; nothing here calls it.</summary>
+    public interface IRecipeEditorViewProvider;
 }
 
 namespace SDM.UI.Foundation.Settings
