@@ -157,7 +157,6 @@ namespace SDM.Process.Models
         public string? ErrorMessage { get; init; }
         public ProcessEndResult? EndResult { get; init; }
         public EqpCommandResult? Failure { get; init; }
-        public IReadOnlyList<ProcessStepResult> StepResults { get; init; } = [];
     }
 
     public sealed class ProcessExecution

@@ -1,4 +1,5 @@
 using Plugin.Process.VacPlasma;
+using SDM.Equipment.Parts;
 using SDM.Host;
 using SDM.Process.Models;
 
@@ -19,6 +20,29 @@ internal static class TestHost
     public static void SetParam(this MachineDefinition definition, string path, string name, string value) =>
         definition.Parts.Single(part => part.Path == path).Params[name] = value;
 
-    public static RecipeStep Step(params (string Key, object Value)[] values) =>
-        new(values.ToDictionary(value => new RecipeFieldKey(value.Key), value => new StepParam(Convert.ToString(value.Value, System.Globalization.CultureInfo.InvariantCulture)!)));
+    public static void SetOption(this MachineDefinition definition, string name, object value) =>
+        definition.Configuration["Process"]!["VacPlasma"]![name] = System.Text.Json.JsonSerializer.SerializeToNode(value);
+
+    public static T Part<T>(this LoadedHost host, string path) where T : class =>
+        (T)(object)host.Resolve<IDevicePartTree>().Tree!.Parts.Single(part => part.Path == path);
+
+    public static RecipeStep Step(params (RecipeFieldKey Key, object Value)[] values) =>
+        new(values.ToDictionary(value => value.Key,
+            value => new StepParam(Convert.ToString(value.Value, System.Globalization.CultureInfo.InvariantCulture)!)));
+
+    public static ProcessExecutionContext Context(ProcessRunOrigin origin, SafeShutdownCfg? shutdown, params RecipeStep[] steps) => new()
+    {
+        RecipeName = "test",
+        ChamberKey = "PC1",
+        Steps = steps.Select((step, index) => new ProcessExecutionStep(index, step)).ToArray(),
+        Run = new ProcessRunInfo(origin),
+        SafeShutdownCfg = shutdown ?? new SafeShutdownCfg(),
+    };
+
+    public static ProcessStart Start(params RecipeStep[] steps) =>
+        new(ProcessVersionProvider.ProcessVersionId, new ProcessBinding("PLASMA-01", "VacPlasma", "PC1"),
+            new ProcessRecipe("test", 1, steps), ProcessRunOrigin.Production);
+
+    public static void WaitFor(Func<bool> condition) =>
+        Xunit.Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(20)), "condition not reached in time");
 }
