@@ -27,6 +27,10 @@ public class FlowNodeTests
         status.StatusVariable = new ResourceValue("S");
         Assert.True((await status.ExecuteAsync(context)).Success);
         Assert.Equal(("Idle", "test", 1, 1), (context.Variables["S"], context.Variables["S_RecipeName"], context.Variables["S_StepIndex"], context.Variables["S_CycleCount"]));
+        var byVariable = new FlowContext();
+        byVariable.SetVariable("ChamberKey", " PC1 ");
+        Assert.True((await status.ExecuteAsync(byVariable)).Success);
+        Assert.Equal("test", byVariable.Variables["S_RecipeName"]);
 
         context = new FlowContext { Production = new ProductionContext(TestHost.Start(
             TestHost.Step((K.GasFlow("Ar"), 100), (K.GasFlow("N2"), 50)))) };
@@ -66,9 +70,6 @@ public class FlowNodeTests
         var empty = new FlowContext();
         Assert.Contains("未指定腔体", (await host.Resolve<StatusNode>().ExecuteAsync(empty)).ErrorMessage);
         Assert.Contains("没有本次生产的冻结启动信息", (await host.Resolve<RunProcessNode>().ExecuteAsync(empty)).ErrorMessage);
-
-        empty.SetVariable("ChamberKey", " PC1 ");
-        Assert.Equal("Idle", (await host.Resolve<StatusNode>().ExecuteAsync(empty)).Output);
 
         var start = TestHost.Start(TestHost.Step((K.StepDurationSeconds, 1)));
         var other = new FlowContext { Production = new ProductionContext(start with { Binding = start.Binding with { DriverName = "Other" } }) };

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using SDM.Core.Abstractions;
 using SDM.Equipment.Abstractions;
+using SDM.Equipment.Actions;
 using SDM.Equipment.Capabilities;
 using SDM.Equipment.Operation;
 using SDM.Host;
@@ -111,13 +112,19 @@ public class ProcessDriverTests
     }
 
     [Fact]
-    public void Pressure_out_of_bounds_fails_at_once_while_flow_and_reflected_power_deviations_are_retried()
+    public async Task Pressure_out_of_bounds_fails_at_once_while_flow_and_reflected_power_deviations_are_retried()
     {
         var host = TestHost.Load();
-        var pressure = host.Resolve<IProcessDriver>().ExecuteStep(
-            TestHost.Step((K.GasFlow("Ar"), 100), (K.ChamberPressureLow, 200000), (K.MaxRetryCount, 2)), Production);
-        Assert.Contains("PressureOutOfRange", pressure.ErrorMessage);
-        Assert.False(pressure.OutputData.ContainsKey("RetryCount"));
+        var driver = host.Resolve<IProcessDriver>();
+        Assert.True(driver.ExecuteStep(TestHost.Step((K.TargetPressure, 10)), Production).Success);
+        var step = Task.Run(() => driver.ExecuteStep(TestHost.Step((K.GasFlow("Ar"), 100), (K.StepDurationSeconds, 5),
+            (K.ChamberPressureHigh, 1000), (K.MaxRetryCount, 2)), Production));
+        TestHost.WaitFor(() => host.Part<IMassFlowCtrl>("PC1/Ar").IsValveOpen);
+        await Task.Delay(200);
+        await host.Resolve<IVacChamber>().Actions.GetRequired(new EquipmentActionKey("VentChamber")).ExecuteAsync(new VentArgs(90000, 60, 0), default);
+        var pressure = await step;
+        Assert.Contains("PressureOutOfRange: 腔体压力超过上限", pressure.ErrorMessage);
+        Assert.Equal(0, pressure.OutputData["RetryCount"]);
         Assert.DoesNotContain(host.Log.Entries, entry => entry.Message.Contains("过程偏差重试"));
 
         // 194 of 200 sccm settles within 5 % but stays over the 5 sccm deviation limit.
@@ -125,7 +132,7 @@ public class ProcessDriverTests
         definition.SetParam("PC1/Ar", "FlowFactor", "0.97");
         definition.SetParam("PC1/RF1", "ReflectedShare", "0.05");
         host = TestHost.Load(definition);
-        var driver = host.Resolve<IProcessDriver>();
+        driver = host.Resolve<IProcessDriver>();
         var flow = driver.ExecuteStep(TestHost.Step((K.GasFlow("Ar"), 200), (K.StepDurationSeconds, 1),
             (K.DeviationConfirmSeconds, 0.1), (K.MaxRetryCount, 1)), Production);
         Assert.Contains("DeviationConfirmed", flow.ErrorMessage);
