@@ -136,10 +136,12 @@ internal sealed class ChamberActions(IVacChamber chamber, SimulationSettings sim
             : EqpCommandResult.Faulted(chamber.Reference, "LeakRateTooHigh", $"漏率 {rate:F2} Pa/min 不低于上限 {simulation.LeakLimitPaPerMin} Pa/min。");
     }
 
+    private IProcessValve? Valve(string key) =>
+        chamber.Valves.FirstOrDefault(candidate => string.Equals(candidate.Key, key, StringComparison.OrdinalIgnoreCase));
+
     private async Task<EqpCommandResult?> SetValve(string key, bool open, CancellationToken ct)
     {
-        var valve = chamber.Valves.FirstOrDefault(candidate => string.Equals(candidate.Key, key, StringComparison.OrdinalIgnoreCase));
-        if (valve is null) return null;
+        if (Valve(key) is not { } valve) return null;
         return open ? await valve.OpenAsync(ct) : await valve.CloseAsync(ct);
     }
 
@@ -156,10 +158,8 @@ internal sealed class ChamberActions(IVacChamber chamber, SimulationSettings sim
     {
         await Task.Delay(TimeSpan.FromSeconds(dt / simulation.TimeScale), ct);
         if (Gauge is not { } gauge) return;
-        var valves = chamber.Valves;
-        bool IsOpen(string key) => valves.Any(valve => valve.IsOpen && string.Equals(valve.Key, key, StringComparison.OrdinalIgnoreCase));
-        var pumpPathOpen = !valves.Any(valve => string.Equals(valve.Key, "pumpValve", StringComparison.OrdinalIgnoreCase)) || IsOpen("pumpValve");
-        if (IsOpen("ventValve"))
+        var pumpPathOpen = Valve("pumpValve")?.IsOpen ?? true;
+        if (Valve("ventValve")?.IsOpen == true)
             gauge.PressurePa = AtmospherePa - (AtmospherePa - gauge.PressurePa) * Math.Exp(-dt / VentTimeConstantSec);
         else if (Pump is { IsRunning: true } pump && pumpPathOpen)
             gauge.PressurePa = Math.Max(pump.BasePressurePa, gauge.PressurePa * Math.Exp(-dt / pump.TimeConstantSec));
