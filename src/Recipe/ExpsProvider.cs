@@ -16,7 +16,7 @@ public sealed class ExpsProvider : IProductExpsProvider
         DisplayName = "真空等离子",
         IndustryPackIds = new[] { "3C" },
         RecipeProfileId = "VacuumPlasma",
-        Capabilities = ProductExpsCapabilities.VisionCfg | ProductExpsCapabilities.ProgramEditor | ProductExpsCapabilities.Qualification,
+        Capabilities = ProductExpsCapabilities.ProgramEditor | ProductExpsCapabilities.Qualification,
         ProcessStages = new[] { "上料", "腔体密封", "抽真空", "气体稳定", "等离子处理", "破真空", "下料" },
         RunMetrics = new[]
         {

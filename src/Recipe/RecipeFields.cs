@@ -94,7 +94,7 @@ internal static class RecipeFields
             KeyType.User, FieldType.String, "", order: 30),
         Field(VacPlasmaRecipeFieldKeys.AssignedCodes, "适配编码", "meta",
             KeyType.User, FieldType.String, "", order: 40),
-        Number(VacPlasmaRecipeFieldKeys.TargetPressure, "目标压力", "vacuum", "Pa", 100, 0.1, 101325d, "#4B8DF8"),
+        Number(VacPlasmaRecipeFieldKeys.TargetPressure, "目标压力", "vacuum", "Pa", 100, 0, 101325d, "#4B8DF8"),
         Number(VacPlasmaRecipeFieldKeys.VacuumSettleSeconds, "到压稳定", "vacuum", "s", 120, 0, 600, keyType: KeyType.User),
         Number(VacPlasmaRecipeFieldKeys.SlowPumpThreshold, "慢抽门槛", "vacuum", "Pa", 130, 0, 101325, keyType: KeyType.User),
         Number(VacPlasmaRecipeFieldKeys.SlowPumpPosition, "慢抽开度", "vacuum", "%", 140, 0, 100, keyType: KeyType.User),

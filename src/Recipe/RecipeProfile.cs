@@ -49,7 +49,7 @@ public sealed class RecipeProfile(IServiceProvider services) : IRecipeProfileDef
 
     /// <summary>
     /// Builds all cached views once, on first access, using double-checked locking. _fieldKeys is
-    /// the completion flag, so it is checked both outside and inside the lock.
+    /// the completion flag, so it is set last and checked both outside and inside the lock.
     /// </summary>
     private RecipeProfile EnsureBuilt()
     {
@@ -63,11 +63,11 @@ public sealed class RecipeProfile(IServiceProvider services) : IRecipeProfileDef
             // service is ready; it only has to be registered by the first property read.
             var chamber = services.GetRequiredService<IVacChamber>();
             var fields = RecipeFields.Create(chamber);
-            _fieldKeys = CommonKeys.Concat(fields.Select(field => field.Definition.Key)).ToArray();
             // ToDictionary throws on a duplicate key, e.g. two gas lines that share a key.
             _fieldDefinitions = fields.ToDictionary(field => field.Definition.Key, field => field.Definition);
             _fieldGroupMap = fields.ToDictionary(field => field.Definition.Key, field => field.GroupId);
             _fieldGroups = RecipeFields.CreateGroups(_fieldGroupMap.Values).ToArray();
+            _fieldKeys = CommonKeys.Concat(fields.Select(field => field.Definition.Key)).ToArray();
             return this;
         }
     }

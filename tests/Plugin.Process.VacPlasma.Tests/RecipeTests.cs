@@ -19,12 +19,23 @@ public class RecipeTests
         Assert.Equal("vacChamber/PC1/pressurePa", profile.FieldDefinitions[K.TargetPressure].ProcessValueVariable.Value);
         Assert.Equal(["vacuum", "gas", "power", "time", "temperature", "runtime", "control", "monitor"],
             profile.FieldGroups.Select(group => group.GroupId));
+        // A new step's defaults must lie within each field's range.
+        foreach (var field in profile.FieldDefinitions.Values.Where(field => field.MinValue is not null))
+            Assert.InRange(double.Parse(field.DefaultValue, System.Globalization.CultureInfo.InvariantCulture), field.MinValue!.Value, field.MaxValue!.Value);
 
         var definition = TestHost.Definition();
         definition.SetParam("PC1", "PowerSupplyPaths", "");
         var withoutPower = TestHost.Load(definition).Resolve<IRecipeProfileDef>();
         Assert.DoesNotContain(withoutPower.FieldGroups, group => group.GroupId == "power");
         Assert.DoesNotContain(withoutPower.FieldKeys, K.IsPowerWatts);
+
+        // A build that fails leaves nothing half built: every later read fails the same way.
+        var sharedKey = TestHost.Definition();
+        sharedKey.Parts.Add(new SDM.Host.PartDefinition { Type = "MassFlowController", Path = "PC2/Ar" });
+        sharedKey.SetParam("PC1", "GasLinePaths", "PC1/Ar; PC2/Ar");
+        var broken = TestHost.Load(sharedKey).Resolve<IRecipeProfileDef>();
+        Assert.Throws<ArgumentException>(() => broken.FieldKeys);
+        Assert.Throws<ArgumentException>(() => broken.FieldDefinitions);
     }
 
     [Fact]
