@@ -138,7 +138,7 @@ public sealed class Chamber : PartBase, IVacChamber
         // When the reading is invalid, zero is reported as the pressure.
         var pressureValid = gauge?.IsValid == true;
         var pressure = pressureValid ? gauge!.Pressure : Pressure.Zero;
-        pressureValid = pressureValid && pressure.Pascal >= 0;
+        if (pressure.Pascal < 0) (pressureValid, pressure) = (false, Pressure.Zero);
 
         var pump = VacuumPump;
         var controller = PressureController;

@@ -225,9 +225,9 @@ internal sealed class ChamberStatusViewModel : ObservableObject, IDisposable
         GasLine1Flowing = IsFlowingAt(1);
         GasLine2Flowing = IsFlowingAt(2);
         GasLine3Flowing = IsFlowingAt(3);
-        // The manifold counts as flowing only when there is at least one gas line and every line
-        // valve is open; an empty list is not flowing.
-        ManifoldFlowing = GasLines.Count > 0 && GasLines.All(line => line.IsValveOpen);
+        // The manifold counts as flowing when at least one line valve is open; an empty list is not
+        // flowing.
+        ManifoldFlowing = GasLines.Any(line => line.IsValveOpen);
         RefreshCommandStates();
     }
 
