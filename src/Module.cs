@@ -90,7 +90,7 @@ public class Module : IModule
             titleKey: "VacPlasma.SettingsTitle",
             order: 21,
             true,
-            supportedOperationModes: SDM.Equipment.Operation.OperationMode.Debug,
+            supportedOperationModes: OperationMode.Debug,
             industryPackIds: ["3C"]);
 
         // ==========================================
@@ -148,9 +148,9 @@ public class Module : IModule
             var gate = ctx.GetRequiredService<IOperationGate>();
             // These services are optional. GetService yields null when one is not registered, and
             // the driver receives that null.
-            var epDirectory = ctx.GetService<SDM.Equipment.Abstractions.IEndpointDirectory>();
-            var variableService = ctx.GetService<SDM.Variable.Abstractions.IVariableService>();
-            var alarmSystem = ctx.GetService<SDM.Core.Abstractions.IAlarmSystem>();
+            var epDirectory = ctx.GetService<IEndpointDirectory>();
+            var variableService = ctx.GetService<IVariableService>();
+            var alarmSystem = ctx.GetService<IAlarmSystem>();
 
             return new ProcessDriver(logService, cfg, vacChamber, gate, epDirectory, variableService, alarmSystem);
         });

@@ -38,7 +38,6 @@ public sealed class ProcessDriver(
     public ProcessStepResult Prepare(ProcessExecutionContext context, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
-        var chamber = _chamber;
         var isDebugRun = context.Run?.RunOrigin == ProcessRunOrigin.Debug;
         try
         {
@@ -54,7 +53,7 @@ public sealed class ProcessDriver(
                 EqpCommandStatus.Rejected,
                 "ProcessOperationNotAllowed",
                 ex.Message,
-                chamber.Reference,
+                _chamber.Reference,
                 ex));
         }
 
@@ -66,26 +65,26 @@ public sealed class ProcessDriver(
         {
             // A stale assembled instance throws InvalidOperationException here and is turned into
             // a failure that asks for a Host restart.
-            chamber.EnsureInitialized();
+            _chamber.EnsureInitialized();
         }
         catch (InvalidOperationException ex)
         {
             return ProcessStepResult.Fail(
-                $"腔体 {chamber.Key} 的装配实例不可用：{ex.Message} 设备结构更新后请重启 Host 重新装配工艺驱动。");
+                $"腔体 {_chamber.Key} 的装配实例不可用：{ex.Message} 设备结构更新后请重启 Host 重新装配工艺驱动。");
         }
 
-        if (chamber.GetSnapshot().State == VacChamberState.Fault)
-            return ProcessStepResult.Fail($"腔体 {chamber.Key} 处于 Fault。");
+        if (_chamber.GetSnapshot().State == VacChamberState.Fault)
+            return ProcessStepResult.Fail($"腔体 {_chamber.Key} 处于 Fault。");
 
         // 调试启动显式关腔
         if (isDebugRun)
         {
-            var close = RunChamberAction(chamber, "CloseChamber", null, ct);
+            var close = RunChamberAction(_chamber, "CloseChamber", null, ct);
             if (!close.Success) return close;
         }
 
         // Cooling is enabled during preparation, before any step runs; End turns it off again.
-        var cooling = RunChamberAction(chamber, "EnableCooling", null, ct);
+        var cooling = RunChamberAction(_chamber, "EnableCooling", null, ct);
         if (!cooling.Success) return cooling;
 
         _logger.Info($"[VacPlasma] 制程准备通过: 配方={context.RecipeName}");
@@ -111,10 +110,7 @@ public sealed class ProcessDriver(
             foreach (var op in plan)
             {
                 ct.ThrowIfCancellationRequested();
-                // The chamber field is read again on every operation, not captured once before the
-                // loop.
-                var chamber = _chamber;
-                var result = ExecuteOp(chamber, step, op, ct);
+                var result = ExecuteOp(_chamber, step, op, ct);
                 if (!result.Success)
                 {
                     // 保留命令失败已经耗费的真实 Hold 时间，避免历史记录丢失执行痕迹。
@@ -171,14 +167,13 @@ public sealed class ProcessDriver(
         var errors = new List<EqpCommandResult>();
         try
         {
-            var chamber = _chamber;
             // Error end on a non-debug run only cuts power and gas and skips SafeShutdown,
             // nitrogen venting and the debug open. Every other reason, or any debug run, takes the
             // full shutdown path.
             if (reason == ProcessEndReason.Error && !isDebugRun)
             {
-                AddFailure(AtomicSteps.DisablePower(chamber, ct), "关闭等离子电源", errors);
-                AddFailure(AtomicSteps.CloseGas(chamber, ct), "关闭工艺气体", errors);
+                AddFailure(AtomicSteps.DisablePower(_chamber, ct), "关闭等离子电源", errors);
+                AddFailure(AtomicSteps.CloseGas(_chamber, ct), "关闭工艺气体", errors);
             }
             else
             {
@@ -205,7 +200,7 @@ public sealed class ProcessDriver(
 
                     // SafeShutdown runs inside try/finally so the vent valve close below runs even
                     // if this action throws; the outer catch then records the exception.
-                    shutdown = RunChamberAction(chamber, "SafeShutdown", null, ct);
+                    shutdown = RunChamberAction(_chamber, "SafeShutdown", null, ct);
                     if (!shutdown.Success) AddFailure(shutdown, "腔体安全关断", errors);
                 }
                 finally
@@ -235,7 +230,7 @@ public sealed class ProcessDriver(
                 // succeeded, so it is never opened on a failed or half-finished shutdown.
                 if (isDebugRun && reason == ProcessEndReason.Success && shutdown.Success)
                 {
-                    var open = RunChamberAction(chamber, "OpenChamber", null, ct);
+                    var open = RunChamberAction(_chamber, "OpenChamber", null, ct);
                     if (!open.Success) AddFailure(open, "调试结束开腔", errors);
                 }
             }
@@ -251,10 +246,9 @@ public sealed class ProcessDriver(
 
         try
         {
-            var chamber = _chamber;
             // Cooling is turned off last, after power, gas and configured outputs are handled;
             // failures here are collected rather than ending the sequence early.
-            var cooling = RunChamberAction(chamber, "DisableCooling", null, ct);
+            var cooling = RunChamberAction(_chamber, "DisableCooling", null, ct);
             if (!cooling.Success) AddFailure(cooling, "关闭冷却", errors);
         }
         catch (Exception ex)
@@ -308,8 +302,7 @@ public sealed class ProcessDriver(
         if (!needsNitrogen || string.IsNullOrWhiteSpace(_options.NitrogenVentValveKey))
             return null;
 
-        var chamber = _chamber;
-        var valve = chamber.Valves.FirstOrDefault(candidate =>
+        var valve = _chamber.Valves.FirstOrDefault(candidate =>
             string.Equals(candidate.Key, _options.NitrogenVentValveKey, StringComparison.OrdinalIgnoreCase));
         if (valve is null)
         {
@@ -622,7 +615,7 @@ public sealed class ProcessDriver(
     }
 
     private void ApplySafeShutdownCfg(
-        SDM.Process.Models.SafeShutdownCfg config,
+        SafeShutdownCfg config,
         List<EqpCommandResult> errors)
     {
         if (config is null || !config.IsEnabled) return;
