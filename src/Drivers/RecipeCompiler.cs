@@ -69,10 +69,10 @@ internal static class RecipeCompiler
             VacPlasmaRecipeFieldKeys.VacuumSettleSeconds,
             options.DefaultSettleSec);
         FlowRate? ventFlow = null;
-        double spec = RecipeStepValues.GetDouble(step, VacPlasmaRecipeFieldKeys.VentFlow, 0);
-        if (spec > 0)
+        double sccm = RecipeStepValues.GetDouble(step, VacPlasmaRecipeFieldKeys.VentFlow, 0);
+        if (sccm > 0)
         {
-            ventFlow = new FlowRate(spec);
+            ventFlow = new FlowRate(sccm);
         }
         // The vent target is a fixed 90000 Pa. The timeout comes only from options, never from the
         // recipe.

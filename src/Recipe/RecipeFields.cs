@@ -13,7 +13,7 @@ namespace Plugin.Process.VacPlasma.Recipe;
 /// </summary>
 internal static class RecipeFields
 {
-    public static System.Collections.Generic.IReadOnlyList<RecipeField> Create(IVacChamber chamber)
+    public static IReadOnlyList<RecipeField> Create(IVacChamber chamber)
     {
         ArgumentNullException.ThrowIfNull(chamber);
         // Chamber-specific fields are appended after the fixed process fields, so the fixed fields
@@ -70,8 +70,8 @@ internal static class RecipeFields
     /// Returns only the groups that some field uses, always in this fixed order. The ids are
     /// compared ignoring case.
     /// </summary>
-    public static System.Collections.Generic.IEnumerable<GroupDef> CreateGroups(
-        System.Collections.Generic.IEnumerable<string> groupIds)
+    public static IEnumerable<GroupDef> CreateGroups(
+        IEnumerable<string> groupIds)
     {
         // "meta" is never matched here, so the type and code fields get no group definition.
         var used = groupIds.ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -88,7 +88,7 @@ internal static class RecipeFields
     /// <summary>
     /// A new list is built on every call, so Create can append to it without touching shared state.
     /// </summary>
-    private static System.Collections.Generic.List<RecipeField> ProcessFields() =>
+    private static List<RecipeField> ProcessFields() =>
     [
         Field(VacPlasmaRecipeFieldKeys.RecipeType, "配方类型", "meta",
             KeyType.User, FieldType.String, "", order: 30),
@@ -139,7 +139,7 @@ internal static class RecipeFields
         double? max = null,
         string color = "",
         string description = "",
-        System.Collections.Generic.IReadOnlyList<string>? enumValues = null,
+        IReadOnlyList<string>? enumValues = null,
         string? defaultValue = null,
         RecipeFieldRole role = RecipeFieldRole.Normal)
     {

@@ -69,8 +69,8 @@ internal sealed class ChamberParametersViewModel : ObservableObject, IDisposable
                 string label = ShortLabel(apc.DisplayName, "APC");
                 // Row keys must stay stable between refreshes. SyncRows matches rows by key to
                 // keep operator input.
-                definitions.Add(new($"tv.pos", label + " 开度", ParameterKind.TvPosition));
-                definitions.Add(new($"tv.press", label + " 压力", ParameterKind.TvPressure));
+                definitions.Add(new("tv.pos", label + " 开度", ParameterKind.TvPosition));
+                definitions.Add(new("tv.press", label + " 压力", ParameterKind.TvPressure));
             }
 
             for (int index = 0; index < snapshot.GasLines.Count; index++)

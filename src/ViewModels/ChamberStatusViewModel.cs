@@ -430,10 +430,6 @@ internal sealed class MimicGasLineItem : ObservableObject
 /// <summary>镜像面板中一个电源的状态。</summary>
 internal sealed class MimicPowerSupplyItem : ObservableObject
 {
-    public MimicPowerSupplyItem()
-    {
-    }
-
     public string Label { get => _label; private set => SetProperty(ref _label, value); }
     private string _label = string.Empty;
 

@@ -203,7 +203,7 @@ internal sealed class LeakCheckViewModel : ObservableObject, INavigationAware, I
     {
         var snap = _chamber.GetSnapshot();
         ChamberStateText = snap.State.ToString();
-        PressurePa = snap.IsPressureValid ? snap.ChamberPressure.Pascal : (double?)null;
+        PressurePa = snap.IsPressureValid ? snap.ChamberPressure.Pascal : null;
         // Leaves a finished run's status in place; the idle or not-ready text is only written
         // before any result.
         if (!IsBusy && !HasResult)
